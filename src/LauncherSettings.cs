@@ -269,7 +269,7 @@ public sealed class LauncherSettings
             "--edram_ownership_no_wrap=true",
             Fullscreen ? "--fullscreen" : "--no-fullscreen",
             $"--monitor={Math.Clamp(Monitor, 0, 16)}",
-            "--log_level=info",
+            $"--log_level={(DiagLog ? "debug" : "info")}",
             "--log_file=run.log",
         };
         if (FpsCap <= 0)

@@ -1,0 +1,69 @@
+using System.IO;
+using Xunit;
+
+namespace Fifa09Launcher.Tests;
+
+public class LauncherSettingsTests : IDisposable
+{
+    public void Dispose() => File.Delete(LauncherSettings.FilePath);
+
+    [Fact]
+    public void DefaultsBecomeFullscreenVsyncFlags()
+    {
+        Assert.Equal(
+        [
+            $"--game_data_root={Path.Combine(AppContext.BaseDirectory, "Game")}",
+            "--gpu_plugin=xenos", "--graphics_api=d3d12", "--readback_resolve=fast",
+            "--resolution_scale=1", "--present_effect=fsr", "--anisotropic_override=5",
+            "--achievement_popup=true", "--achievement_sound=true", "--edram_ownership_no_wrap=true",
+            "--fullscreen", "--monitor=0", "--log_level=info", "--log_file=run.log",
+            "--vsync", "--video_mode_refresh_rate=60",
+        ], new LauncherSettings().BuildArgs());
+    }
+
+    [Fact]
+    public void WindowedKeyboardOnlineUncappedDiagnosticFlags()
+    {
+        var s = new LauncherSettings
+        {
+            Fullscreen = false, WindowSize = "1280x720", KeyboardEnabled = true, FpsCap = 0,
+            DiagLog = true, Resolution = "4k", Monitor = 40,
+        };
+        s.Keybinds["back"] = " ";
+        var args = s.BuildArgs(new OnlineIdentity { Gamertag = "Kaan", Xuid = "E0001", Server = "127.0.0.1:3074" });
+
+        Assert.Contains("--no-fullscreen", args);
+        Assert.Contains("--window_width=1280", args);
+        Assert.Contains("--window_height=720", args);
+        Assert.Contains("--no-vsync", args);
+        Assert.DoesNotContain("--vsync", args);
+        Assert.Contains("--log_level=debug", args);
+        Assert.Contains("--resolution_scale=3", args);
+        Assert.Contains("--present_effect=bilinear", args);
+        Assert.Contains("--monitor=16", args);
+        Assert.Contains("--online_enabled=true", args);
+        Assert.Contains("--online_server_ip=127.0.0.1:3074", args);
+        Assert.Contains("--user_gamertag=Kaan", args);
+        Assert.Contains("--user_xuid=E0001", args);
+        Assert.DoesNotContain(args, a => a.StartsWith("--online_relay"));
+        Assert.Contains("--mnk_mode", args);
+        Assert.Contains("--keybind_lstick_up=W", args);
+        Assert.DoesNotContain(args, a => a.StartsWith("--keybind_back"));
+    }
+
+    [Fact]
+    public void LoadFallsBackFillsBindingsAndAdoptsALegacyToken()
+    {
+        File.WriteAllText(LauncherSettings.FilePath, "{ not json");
+        Assert.Equal(new LauncherSettings().BuildArgs(), LauncherSettings.Load().BuildArgs());
+
+        File.WriteAllText(LauncherSettings.FilePath,
+            """{ "Keybinds": { "a": "Space" }, "AccountToken": "plain-token", "Fullscreen": false }""");
+        var s = LauncherSettings.Load();
+        Assert.Equal("Space", s.Keybinds["a"]);
+        Assert.Equal(Keybind.Defaults.Count, s.Keybinds.Count);
+        Assert.Equal("W", s.Keybinds["lstick_up"]);
+        Assert.Equal("plain-token", s.AccountToken);
+        Assert.False(s.Fullscreen);
+    }
+}
