@@ -49,7 +49,8 @@ public sealed class OnlineLoginException(string message, bool signedOut) : Excep
 /// </summary>
 public static class OnlineAccount
 {
-    public const string ApiBase = "https://play.telrito.example/api/account/";
+    /// <summary>Settable so that a test can point the calls at a local stand-in.</summary>
+    public static string ApiBase { get; set; } = "https://play.telrito.example/api/account/";
     public const string RegisterUrl = "https://telrito.example/kayit/";
     public const string SiteUrl = "https://telrito.example/";
 
