@@ -57,13 +57,7 @@ public partial class App : Application
 
         try
         {
-            var info = new ProcessStartInfo(Fifa09Launcher.MainWindow.GameExe)
-            {
-                WorkingDirectory = Fifa09Launcher.MainWindow.BinDir,
-                UseShellExecute = false,
-            };
-            foreach (var a in s.BuildArgs(ident)) info.ArgumentList.Add(a);
-            using var proc = Process.Start(info);
+            using var proc = Fifa09Launcher.MainWindow.StartGame(s, ident);
             proc?.WaitForExit();   // keep the launcher alive (so launchers that watch the pid see the game)
             return true;
         }
