@@ -32,22 +32,16 @@ public class LauncherSettingsTests : IDisposable
         s.Keybinds["back"] = " ";
         var args = s.BuildArgs(new OnlineIdentity { Gamertag = "Kaan", Xuid = "E0001", Server = "127.0.0.1:3074" });
 
-        Assert.Contains("--no-fullscreen", args);
-        Assert.Contains("--window_width=1280", args);
-        Assert.Contains("--window_height=720", args);
-        Assert.Contains("--no-vsync", args);
+        foreach (var flag in new[]
+        {
+            "--no-fullscreen", "--window_width=1280", "--window_height=720", "--no-vsync", "--log_level=debug",
+            "--resolution_scale=3", "--present_effect=bilinear", "--monitor=16", "--online_enabled=true",
+            "--online_server_ip=127.0.0.1:3074", "--user_gamertag=Kaan", "--user_xuid=E0001",
+            "--mnk_mode", "--keybind_lstick_up=W",
+        })
+            Assert.Contains(flag, args);
         Assert.DoesNotContain("--vsync", args);
-        Assert.Contains("--log_level=debug", args);
-        Assert.Contains("--resolution_scale=3", args);
-        Assert.Contains("--present_effect=bilinear", args);
-        Assert.Contains("--monitor=16", args);
-        Assert.Contains("--online_enabled=true", args);
-        Assert.Contains("--online_server_ip=127.0.0.1:3074", args);
-        Assert.Contains("--user_gamertag=Kaan", args);
-        Assert.Contains("--user_xuid=E0001", args);
         Assert.DoesNotContain(args, a => a.StartsWith("--online_relay"));
-        Assert.Contains("--mnk_mode", args);
-        Assert.Contains("--keybind_lstick_up=W", args);
         Assert.DoesNotContain(args, a => a.StartsWith("--keybind_back"));
     }
 
