@@ -188,6 +188,7 @@ public partial class MainWindow : Window
         rebinding = null;
         Settings.Keybinds = new(Keybind.Defaults);
         ShowKeybinds();
+        StatusText.Text = L.T("Ready");   // a pending "Press a key" no longer applies
     }
 
     // ---- Files tab ----
