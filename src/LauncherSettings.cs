@@ -193,11 +193,11 @@ public sealed class LauncherSettings
 
     /// Mods are zip files dropped into the mods folder next to the
     /// launcher; they are synced into the game folder. Button prompts
-    /// follow the ButtonPrompts setting.
+    /// follow the ButtonPrompts setting, the intro the SkipIntro setting.
     public void ApplyMods()
     {
         // Only the exact string "ps" passes true; any other value, including "PS", passes false.
-        ModManager.Sync(ResolveGameFolder(), ModsDir, ButtonPrompts == "ps", false);
+        ModManager.Sync(ResolveGameFolder(), ModsDir, ButtonPrompts == "ps", SkipIntro);
     }
 
     public static string FilePath =>

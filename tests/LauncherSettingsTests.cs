@@ -60,4 +60,20 @@ public class LauncherSettingsTests : IDisposable
         Assert.Equal("plain-token", s.AccountToken);
         Assert.False(s.Fullscreen);
     }
+
+    [Fact]
+    public void ApplyModsSkipsTheIntroByDefault()
+    {
+        string game = Directory.CreateTempSubdirectory().FullName;
+        string mod = Path.Combine(LauncherSettings.ModsDir, "skipintro", "data1", "fe", "intro.dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(mod)!);
+        File.WriteAllText(mod, "no intro");
+        Big.Write(Path.Combine(game, "data1.big"), ("fe/intro.dat", "intro"u8.ToArray()));
+        try
+        {
+            new LauncherSettings { GameFolder = game }.ApplyMods();
+            Assert.Equal("no intro"u8.ToArray(), Big.Read(Path.Combine(game, "data1.big"), "fe/intro.dat").Data);
+        }
+        finally { Directory.Delete(game, true); Directory.Delete(LauncherSettings.ModsDir, true); }
+    }
 }
