@@ -81,8 +81,14 @@ public static class ModManager
     /// </summary>
     private static void ReplaceLocale(string localeBig, string modFile)
     {
-        if (!File.Exists(localeBig) || !File.Exists(modFile)) return;
+        if (!File.Exists(localeBig)) return;
         string stamp = localeBig + ".modstate";
+        if (!File.Exists(modFile))
+        {
+            // The mod was removed after it was swapped in: the stock copy goes back.
+            if (File.Exists(stamp)) { File.Copy(localeBig + ".orig", localeBig, true); File.Delete(stamp); }
+            return;
+        }
         var info = new FileInfo(modFile);
         string key = $"syrelio_text|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
         // The stamp keys on the mod file's size and write time, so a changed locale mod is copied
