@@ -56,10 +56,10 @@ public static class OnlineAccount
 
     private static HttpClient CreateClient()
     {
-        // The 12 s timeout applies to every request sent through this client.
+        // No client-wide timeout: each request sets its own (12 s sign-in, 60 s log, 8 s achievements).
         var c = new HttpClient
         {
-            Timeout = TimeSpan.FromSeconds(12),
+            Timeout = Timeout.InfiniteTimeSpan,
             // Marks the request as not coming from a browser form.
             DefaultRequestHeaders = { { "X-Requested-With", "syrelio" } },
         };
@@ -159,7 +159,8 @@ public static class OnlineAccount
             using var req = new HttpRequestMessage(HttpMethod.Post, ApiBase + "launcher");
             req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             req.Headers.AcceptLanguage.ParseAdd(L.Lang == "tr" ? "tr" : "en");
-            resp = await Http.SendAsync(req).ConfigureAwait(false);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+            resp = await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -183,7 +184,10 @@ public static class OnlineAccount
             throw new OnlineLoginException(msg, resp.StatusCode == HttpStatusCode.BadRequest);
         }
 
-        var id = JsonSerializer.Deserialize<OnlineIdentity>(raw);
+        // A success page that is not JSON (a captive portal, say) counts as an unexpected answer.
+        OnlineIdentity? id;
+        try { id = JsonSerializer.Deserialize<OnlineIdentity>(raw); }
+        catch (JsonException) { id = null; }
         // Xuid and Gamertag are required. Other fields may come back empty.
         if (id is null || string.IsNullOrEmpty(id.Xuid) || string.IsNullOrEmpty(id.Gamertag))
             throw new OnlineLoginException(L.T("The server sent an unexpected answer."), false);

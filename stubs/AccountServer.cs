@@ -24,6 +24,10 @@ public sealed class AccountServer : IDisposable
     public List<(string Note, byte[] Body)> Logs { get; } = new();
     /// <summary>Each achievements upload: title_id and the unlocked list.</summary>
     public List<(string TitleId, JsonElement Unlocked)> Achievements { get; } = new();
+    /// <summary>How long an accepted log upload takes to be answered, as on a slow line.</summary>
+    public TimeSpan LogDelay { get; set; }
+    /// <summary>When set, every request is answered 200 with this page, as a captive portal does.</summary>
+    public string? Portal { get; set; }
 
     public AccountServer()
     {
@@ -57,9 +61,9 @@ public sealed class AccountServer : IDisposable
             using var body = new MemoryStream();
             ctx.Request.InputStream.CopyTo(body);
             var (status, answer) = Handle(ctx.Request, body.ToArray());
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(answer));
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
+            byte[] bytes = Encoding.UTF8.GetBytes(Portal ?? JsonSerializer.Serialize(answer));
+            ctx.Response.StatusCode = Portal is null ? status : 200;
+            ctx.Response.ContentType = Portal is null ? "application/json" : "text/html";
             ctx.Response.OutputStream.Write(bytes);
             ctx.Response.Close();
         }
@@ -80,6 +84,7 @@ public sealed class AccountServer : IDisposable
             {
                 case "log":
                     Logs.Add((req.QueryString["note"] ?? "", body));
+                    Thread.Sleep(LogDelay);
                     return (200, new { ok = true });
                 case "achievements":
                     var root = JsonDocument.Parse(body).RootElement;

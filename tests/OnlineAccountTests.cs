@@ -48,6 +48,10 @@ public class OnlineAccountTests : IDisposable
         var odd = await Assert.ThrowsAsync<OnlineLoginException>(() => OnlineAccount.Login("blank", "secret"));
         Assert.Equal("The server sent an unexpected answer.", odd.Message);
 
+        server.Portal = "<html>Sign in to the hotel Wi-Fi</html>";
+        var portal = await Assert.ThrowsAsync<OnlineLoginException>(() => OnlineAccount.Login("kaan", "secret"));
+        Assert.Equal(("The server sent an unexpected answer.", false), (portal.Message, portal.SignedOut));
+
         OnlineAccount.ApiBase = $"http://127.0.0.1:{AccountServer.FreePort()}/api/account/";
         var down = await Assert.ThrowsAsync<OnlineLoginException>(() => OnlineAccount.Login("kaan", "secret"));
         Assert.Equal(("Could not reach the SYRELIO.Online server. Check your internet connection.", false), (down.Message, down.SignedOut));
@@ -57,6 +61,7 @@ public class OnlineAccountTests : IDisposable
     public async Task SendLogDeliversNoteAndBodyAndABadTokenSignsOut()
     {
         var id = await OnlineAccount.Login("kaan", "secret");
+        server.LogDelay = TimeSpan.FromSeconds(13); // a large log on a slow line, still within 60 s
         await OnlineAccount.SendLog(id.Token, "crash at 63' & more", [0x1F, 0x8B, 1, 2]);
         Assert.Equal("crash at 63' & more", Assert.Single(server.Logs).Note);
         Assert.Equal([0x1F, 0x8B, 1, 2], server.Logs[0].Body);
