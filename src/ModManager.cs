@@ -56,20 +56,20 @@ public static class ModManager
     /// <summary>Content fingerprint of the mod files -- file timestamps do not survive a zip extract.</summary>
     private static string Fingerprint(List<string> dirs)
     {
-        using var md5 = SHA256.Create();
+        using var sha = SHA256.Create();
         // Ordinal sorting and forward slashes keep the hash stable between runs. Hashing the
         // relative path means a renamed file also changes it.
         foreach (string dir in dirs)
             foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 byte[] rel = Encoding.UTF8.GetBytes(Path.GetRelativePath(dir, file).Replace('\\', '/') + "\n");
-                md5.TransformBlock(rel, 0, rel.Length, null, 0);
+                sha.TransformBlock(rel, 0, rel.Length, null, 0);
                 byte[] data = File.ReadAllBytes(file);
-                md5.TransformBlock(data, 0, data.Length, null, 0);
+                sha.TransformBlock(data, 0, data.Length, null, 0);
             }
-        md5.TransformFinalBlock([], 0, 0);
+        sha.TransformFinalBlock([], 0, 0);
         // Keeps the first 12 hex characters, which is 48 bits of the digest.
-        return Convert.ToHexString(md5.Hash!)[..12];
+        return Convert.ToHexString(sha.Hash!)[..12];
     }
 
     private const long OriginalLocaleSize = 4360448; // data/loc/locale.big as shipped

@@ -101,17 +101,17 @@ public static class OnlineAccount
         if (resp.IsSuccessStatusCode) return;
         // A non-empty "error" string from the server replaces the generic text; a body that is not
         // JSON keeps it.
-        string body2 = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-        string msg2 = L.F("Sign-in failed (HTTP {0}).", (int)resp.StatusCode);
+        string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+        string msg = L.F("Sign-in failed (HTTP {0}).", (int)resp.StatusCode);
         try
         {
-            using var doc = JsonDocument.Parse(body2);
+            using var doc = JsonDocument.Parse(body);
             if (doc.RootElement.TryGetProperty("error", out var e) &&
-                e.GetString() is { Length: > 0 } m) msg2 = m;
+                e.GetString() is { Length: > 0 } m) msg = m;
         }
         catch (JsonException) { }
         // Here only a 401 drops the stored session.
-        throw new OnlineLoginException(msg2, resp.StatusCode == HttpStatusCode.Unauthorized);
+        throw new OnlineLoginException(msg, resp.StatusCode == HttpStatusCode.Unauthorized);
     }
 
     /// <summary>Forwards achievements saved locally by the game client to the account.</summary>
