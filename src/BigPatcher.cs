@@ -32,7 +32,7 @@ public static class BigPatcher
     /// <summary>(virtual path inside the archive, real file on disk)</summary>
     public static void Apply(string bigPath, string bhPath, List<(string Virtual, string File)> jobs)
     {
-        var patched = new List<(uint Offset, long NewOffset, int CompSize, long UnpaddedSize)>();
+        var patched = new List<(uint Offset, long NewOffset, int CompSize, long UnpackedSize)>();
         long newTotal;
 
         using (var fs = new FileStream(bigPath, FileMode.Open, FileAccess.ReadWrite))
@@ -69,14 +69,14 @@ public static class BigPatcher
                     throw new InvalidDataException($"'{virt}' not found in {Path.GetFileName(bigPath)}");
 
                 byte[] raw = File.ReadAllBytes(file);
-                long unpadded = raw.Length;
+                long unpacked = raw.Length;
                 // RefPack-compressed files carry their unpacked size in the header:
                 // 3 bytes after 0x10FB, 4 bytes after 0x90FB.
                 if (raw.Length > 5 && raw[1] == 0xFB)
                 {
                     // Example: 10 FB 01 00 00 gives 0x010000 = 65536 bytes unpacked.
-                    if (raw[0] == 0x10) unpadded = (raw[2] << 16) | (raw[3] << 8) | raw[4];
-                    else if (raw[0] == 0x90) unpadded = Be(raw, 2); // big-header RefPack
+                    if (raw[0] == 0x10) unpacked = (raw[2] << 16) | (raw[3] << 8) | raw[4];
+                    else if (raw[0] == 0x90) unpacked = Be(raw, 2); // big-header RefPack
                 }
 
                 // The old offset is what identifies the matching .bh entries.
@@ -90,10 +90,10 @@ public static class BigPatcher
 
                 Be(table, slot, newOff);
                 Be(table, slot + 4, raw.Length);
-                patched.Add((storedAs, newOff, raw.Length, unpadded));
+                patched.Add((storedAs, newOff, raw.Length, unpacked));
             }
 
-            // new TOTC_SIZE, then pad the archive itself to 32 KiB
+            // new total size, then pad the archive itself to 32 KiB
             newTotal = Align(fs.Length, 16);
             // newTotal is taken before this 32 KiB padding.
             fs.SetLength(Align(fs.Length, 32768));
@@ -106,7 +106,7 @@ public static class BigPatcher
         byte[] bh = File.ReadAllBytes(bhPath);
         int n = (int)Be(bh, 8);
         var rewritten = new HashSet<uint>();
-        foreach (var (oldOff, newOff, size, unp) in patched)
+        foreach (var (oldOff, newOff, size, unpacked) in patched)
         {
             // Every .bh entry with this offset is updated in one pass, so a repeated offset is
             // skipped.
@@ -120,13 +120,13 @@ public static class BigPatcher
                 Be(bh, e, newOff);                 // Offset
                 // Example: 1000 bytes is stored as 1008.
                 Be(bh, e + 4, Align(size, 16));    // LocSize
-                Be(bh, e + 8, unp);                // UnpSize
+                Be(bh, e + 8, unpacked);           // UnpSize
                 found = true;
             }
             if (!found) throw new InvalidDataException($"Offset 0x{oldOff:X} not found in {Path.GetFileName(bhPath)}");
         }
         // The u32 that follows the last 20-byte entry.
-        Be(bh, 16 + n * 20, newTotal); // TOTC_SIZE
+        Be(bh, 16 + n * 20, newTotal); // total size
         File.WriteAllBytes(bhPath, bh);
     }
 }
