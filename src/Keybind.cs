@@ -68,7 +68,7 @@ public static class Keybind
     /// <summary>
     /// The keyboard fields the game has, with what each button does in the game.
     /// </summary>
-    public static readonly (string key, string doing)[] All =
+    public static readonly (string key, string action)[] All =
     {
         ("lstick_up",      "Move up"),
         ("lstick_down",    "Move down"),

@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         };
         AnisotropicBox.ItemsSource = new Dictionary<string, int> { [L.T("16x (recommended)")] = 5, [L.T("Off")] = 0 };
 
-        foreach (var (key, doing) in Keybind.All)
+        foreach (var (key, action) in Keybind.All)
         {
             var button = new Button { Tag = key, MinWidth = 120, Margin = new Thickness(0, 1, 0, 1) };
             button.Click += Rebind_Click;
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             var row = new DockPanel();
             DockPanel.SetDock(button, Dock.Right);
             row.Children.Add(button);
-            row.Children.Add(new TextBlock { Text = L.T(doing), VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = L.T(action), VerticalAlignment = VerticalAlignment.Center });
             KeybindRows.Children.Add(row);
         }
         ShowKeybinds();
